@@ -7,7 +7,6 @@ using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Foundation;
 using Windows.Devices.Enumeration;
 using static System.Net.Mime.MediaTypeNames;
-using Windows.Services.Maps;
 using System.Windows;
 using System.Threading;
 using System.Runtime.InteropServices;
@@ -21,29 +20,6 @@ namespace BLECommServer
 {
     internal partial class BLECommServerCtrl : BLECommServer.PropertyChangedBase, IDisposable
     {
-        public enum ConnectionStates
-        {
-            unconnected,
-            connecting,
-            connected,
-            disconnected
-        };
-
-        public enum ConnectionErrors
-        {
-            NoError,
-            FailedMissingCharacteristicsBikWrite,
-            FailedMissingCharacteristicsBikRead,
-            FailedMissingCharacteristicsAuth,
-            FailedMissingCharacteristicsCpr,
-            FailedMissingCharacteristicsMan,
-            FailedMissingCharacteristicsSys,
-            FailedMissingCharacteristicsInt,
-            FailedMissingCharacteristicsQcpr,
-            FailedMissingCharacteristicsGuideline,
-            FailedMissingCharacteristicsAed
-        };
-
         #region Beacon processing logic
 
         /// <summary>
@@ -74,12 +50,8 @@ namespace BLECommServer
                             // loop, which checks this state, ends before the application shuts
                             // down.
                             connectionState = ConnectionStates.unconnected;
-                            // Shutdown must run on the WPF dispatcher thread, because pipe
-                            // messages arrive on another thread.
-                            System.Windows.Application.Current.Dispatcher.Invoke((Action)delegate
-                            {
-                                System.Windows.Application.Current.Shutdown();
-                            });
+                            // MainWindow ends the process on this event.
+                            ShutdownEvent?.Invoke();
                         }
                         break;
                     case BleCmdScan:
@@ -578,6 +550,11 @@ namespace BLECommServer
                             }
                         }
                         break;
+                    case BleCmdReadAedDeviceType:
+                        LogMessageToFile("Cmd received:ReadAedDeviceType", manikinQcprLogFileName);
+                        if (!ReadAedType().Wait(1000))
+                            LogMessageToFile("Task wait timeout: ReadAedDeviceType", manikinQcprLogFileName);
+                        break;
                     default:
                         LogMessageToFile("Unknown Cmd received:" + pipeMessage.Id, manikinQcprLogFileName);
                         break;
@@ -661,49 +638,6 @@ namespace BLECommServer
         #endregion
         #region Connection
 
-        public async Task ConnectToManikin()
-        {
-            deviceWatcher = null;
-            bleManikin = null;
-            try
-            {
-                connectionState = ConnectionStates.connecting;
-
-                bleLowLevelConnected = false;
-
-                // Step 1: Find the manikin
-
-
-                string[] requestedProperties = { "System.ItemNameDisplay", "System.Devices.Aep.IsConnected", "System.Devices.Aep.Bluetooth.Le.IsConnectable", "System.Devices.Aep.SignalStrength", "System.Devices.Aep.Bluetooth.Le.IsConnectable", "System.Devices.Aep.Bluetooth.Le.IsConnectable" };
-
-                // This GUID is the Bluetooth LE protocol id, so only LE association endpoints that
-                // report themselves connectable are enumerated.
-                string aqsBleDevice = $"(System.Devices.Aep.ProtocolId:=\"{{bb7bb05e-5972-42b5-94fc-76eaa7084d49}}\")";
-                string selector = aqsBleDevice + " AND System.Devices.Aep.Bluetooth.Le.IsConnectable:=System.StructuredQueryType.Boolean#True";
-
-
-                deviceWatcher =
-                   DeviceInformation.CreateWatcherAqsFilter(
-                       selector,
-                       requestedProperties,
-                       DeviceInformationKind.AssociationEndpoint);
-
-                deviceWatcher.Added += DeviceWatcher_Added;
-
-                deviceWatcher.EnumerationCompleted += DeviceWatcher_EnumerationCompleted;
-
-                // The connection proceeds either in DeviceWatcher_Added, when the device name
-                // matches, or in DeviceWatcher_EnumerationCompleted.
-                deviceWatcher.Start();
-            }
-            catch (Exception)
-            {
-                // Exceptions from setting up the watcher are reported but not rethrown, so the
-                // pipe client gets no failure response from here.
-                MakeReport(ReportKind.Error, WarningSeverity.WarningError, $"BleConnect: Exception thrown while connecting, dumped to file");
-            }
-        }
-
         /// <summary>
         /// Only a loss that follows a full connection, state connected, reports failure reason 3
         /// and starts reconnecting. Drops during connecting only clear the low-level flag.
@@ -756,11 +690,11 @@ namespace BLECommServer
                 {
                     if (CheckForNotFoundCharateristics())
                     {
-                        connectionError = await SetupHandlersForCharateristicsChanges();
+                        connectionError = await SetupCharacteristicValueChangeHandlers();
 
                         if (connectionError == ConnectionErrors.NoError)
                         {
-                            connectionError = await WriteAuth();
+                            connectionError = await Connect();
                         }
 
                         // On a setup or auth failure a failure response is sent, but
@@ -792,62 +726,6 @@ namespace BLECommServer
             }
         }
 
-        /// <summary>
-        /// Only events from the current watcher are handled, so late events from a replaced watcher
-        /// are ignored.
-        /// </summary>
-        private async void DeviceWatcher_Added(DeviceWatcher sender, DeviceInformation deviceInfo)
-        {
-            if (sender == deviceWatcher)
-            {
-                if (deviceInfo.Name == "OtherName")
-                {
-                    // The watcher is stopped before connecting, so that no further devices are
-                    // added while the lookup is in progress.
-                    deviceWatcher.Stop();
-                    this.bleManikin = await BluetoothLEDevice.FromIdAsync(deviceInfo.Id);
-                    // If the device is not already connected, nothing more happens here and no
-                    // response is sent.
-                    if (this.bleManikin.ConnectionStatus == BluetoothConnectionStatus.Connected)
-                    {
-                        LogMessageToFile("Connect: BLE connected", manikinQcprLogFileName);
-                        // ok now go on and do lookup
-                        await doCharacteristicLookup();
-
-                        if (bleHasConnected)
-                        {
-                            if (CheckForNotFoundCharateristics())
-                            {
-                                connectionError = ConnectionErrors.NoError;
-                                connectionError = await SetupHandlersForCharateristicsChanges();
-
-                                if (connectionError == ConnectionErrors.NoError)
-                                {
-                                    connectionError = await WriteAuth();
-                                }
-
-                                if (connectionError != ConnectionErrors.NoError)
-                                {
-                                    PipeMessage bleCommCmdPipeMsg;
-                                    bleCommCmdPipeMsg = new PipeMessage(BleRspConnectFailed, "1");
-                                    bleCommCmdPipeMsg.AddParameter("Reason", ((int)connectionError).ToString());
-                                    bleCommControlPipe.Send(bleCommCmdPipeMsg.Serialize());
-                                }
-                                else
-                                {
-                                    LogMessageToFile("Connect: Ble connected", manikinQcprLogFileName);
-                                    MakeReport(ReportKind.Error, WarningSeverity.WarningNone, "Ble Connect: Connected as " + this.bleManikin.Name);
-                                }
-                            }
-                            else
-                            {
-                                LogMessageToFile("Connect: CheckForNotFoundCharateristics", manikinQcprLogFileName);
-                            }
-                        }
-                    }
-                }
-            }
-        }
 
         private void DeviceWatcher_EnumerationCompleted(DeviceWatcher sender, object e)
         {
@@ -861,107 +739,8 @@ namespace BLECommServer
             }
         }
 
-        /// <summary>
-        /// This connects by Bluetooth address. It only proceeds when deviceWatcher is null, and it
-        /// sends a failure response only after the characteristic lookup has succeeded.
-        /// </summary>
-        async Task DoConnect()
-        {
-            // Setup 
-            if (deviceWatcher == null)
-            {
-                connectionState = ConnectionStates.connecting;
-
-                PipeMessage bleCommCmdPipeMsg;
-
-                // Step 3: Setup connected
-                this.bleManikin = await BluetoothLEDevice.FromIdAsync(bleId);
-                if (this.bleManikin.ConnectionStatus == BluetoothConnectionStatus.Connected)
-                {
-                    LogMessageToFile("Connect: BLE connected", manikinQcprLogFileName);
-                    // ok now go on and do lookup
-                    await doCharacteristicLookup();
-
-                    if (bleHasConnected)
-                    {
-                        if (CheckForNotFoundCharateristics())
-                        {
-                            connectionError = ConnectionErrors.NoError;
-                            connectionError = await SetupHandlersForCharateristicsChanges();
-
-                            if (connectionError == ConnectionErrors.NoError)
-                            {
-                                connectionError = await WriteAuth();
-                            }
-
-                                if (connectionError != ConnectionErrors.NoError)
-                            {
-                                bleCommCmdPipeMsg = new PipeMessage(BleRspConnectFailed, "1");
-                                bleCommCmdPipeMsg.AddParameter("Reason", ((int)connectionError).ToString());
-                                bleCommControlPipe.Send(bleCommCmdPipeMsg.Serialize());
-                            }
-                            else
-                            {
-                                LogMessageToFile("Connect: Ble connected", manikinQcprLogFileName);
-                                MakeReport(ReportKind.Error, WarningSeverity.WarningNone, "Ble Connect: Connected as " + this.bleManikin.Name);
-                            }
-                        }
-                        else
-                        {
-                            LogMessageToFile("Connect: CheckForNotFoundCharateristics", manikinQcprLogFileName);
-                        }
-                    }
-                }
-            }
-        }
         #endregion Connection
 
-        #region CharacteristicLookup
-        /// <summary>
-        /// This resolves every entry of characteristicLookup against the device. Failed entries
-        /// keep their previous reference. After an exception it waits 1 s before trying the next
-        /// entry.
-        /// </summary>
-        private async Task doCharacteristicLookup()
-        {
-            GattCharacteristic gattCharacteristic;
-
-            foreach (KeyValuePair<LCName, GattCharacteristicsId> lookup in characteristicLookup)
-            {
-                // First try lookup from cache
-                gattCharacteristic = null;
-
-                try
-                {
-                    gattCharacteristic = await bleManikin.GetGattService(lookup.Value.gattId.service).GetCharacteristicAsync(lookup.Value.gattId.characteristic);
-                    if (gattCharacteristic != null)
-                    {
-                        characteristicLookup[lookup.Key].reference = gattCharacteristic;
-
-                    }
-                    else
-                    {
-                        LogMessageToFile("CharacteristicLookup 1 failed:" + lookup.Value.gattId.service, manikinQcprLogFileName);
-                    }
-                }
-                catch
-                {
-                    LogMessageToFile("CharacteristicLookup 2 failed:" + lookup.Value.gattId.service, manikinQcprLogFileName);
-
-
-                    await Task.Delay(1000);
-                }
-            }
-
-            // Only this check decides whether the state becomes connected and bleHasConnected is
-            // set. Otherwise both stay unchanged.
-            if (currentSessionValue != CharacteristicLookup(LCName.Session).reference.AttributeHandle)
-            {
-                connectionState = ConnectionStates.connected;
-                bleHasConnected = true;
-            }
-        }
-        #endregion CharacteristicLookup
 
         /// <summary>
         /// This returns false if any characteristic reference is still null, and logs each missing
@@ -984,101 +763,6 @@ namespace BLECommServer
 
         }
 
-
-        /// <summary>
-        /// This subscribes to each needed characteristic and enables indications, or notifications
-        /// for CprStats. Every characteristic is tried. If several are missing, the error returned
-        /// is from the last one checked.
-        /// </summary>
-        private async Task<ConnectionErrors> SetupHandlersForCharateristicsChanges()
-        {
-            ConnectionErrors connectionError = ConnectionErrors.NoError;
-
-            GattCharacteristic gattCharacteristic;
-
-            gattCharacteristic = CharacteristicLookup(LCName.IntPrep).reference;
-            if (gattCharacteristic != null)
-            {
-                gattCharacteristic.ValueChanged += updated_value_int_prep;
-
-                GattCommunicationStatus GattCommunicationStatus = await
-                gattCharacteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Indicate);
-            }
-            else
-            {
-                connectionError = ConnectionErrors.FailedMissingCharacteristicsInt;
-                LogMessageToFile("SetupHandlersForCharateristicsChanges FailedMissingCharacteristicsInt", manikinQcprLogFileName);
-            }
-
-            gattCharacteristic = CharacteristicLookup(LCName.AedState).reference;
-            if (gattCharacteristic != null)
-            {
-                gattCharacteristic.ValueChanged += updated_value_aed_ctrl;
-                GattCommunicationStatus GattCommunicationStatus = await
-                gattCharacteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Indicate);
-            }
-            else
-            {
-                connectionError = ConnectionErrors.FailedMissingCharacteristicsAed;
-                LogMessageToFile("SetupHandlersForCharateristicsChanges FailedMissingCharacteristicsAed", manikinQcprLogFileName);
-            }
-
-
-
-            gattCharacteristic = CharacteristicLookup(LCName.Auth).reference;
-            if (gattCharacteristic != null)
-            {
-                // Auth responses arrive on this characteristic and are handled by the sys handler.
-                // That is why connecting waits for the auth response after WriteAuth.
-                gattCharacteristic.ValueChanged += updated_value_sys;
-                GattCommunicationStatus GattCommunicationStatus = await gattCharacteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Indicate);
-            }
-            else
-            {
-                connectionError = ConnectionErrors.FailedMissingCharacteristicsAuth;
-                LogMessageToFile("SetupHandlersForCharateristicsChanges FailedMissingCharacteristicsAuth", manikinQcprLogFileName);
-            }
-
-            gattCharacteristic = CharacteristicLookup(LCName.CprStats).reference;
-            if (gattCharacteristic != null)
-            {
-                // CPR statistics use Notify (unacknowledged), while the others use Indicate.
-                gattCharacteristic.ValueChanged += updated_value_cpr;
-                GattCommunicationStatus GattCommunicationStatus = await gattCharacteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
-            }
-            else
-            {
-                connectionError = ConnectionErrors.FailedMissingCharacteristicsCpr;
-                LogMessageToFile("SetupHandlersForCharateristicsChanges FailedMissingCharacteristicsCpr", manikinQcprLogFileName);
-            }
-
-            gattCharacteristic = CharacteristicLookup(LCName.Session).reference;
-            if (gattCharacteristic != null)
-            {
-                gattCharacteristic.ValueChanged += updated_value_session;
-                GattCommunicationStatus GattCommunicationStatus = await gattCharacteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Indicate);
-            }
-            else
-            {
-                // A missing Session characteristic is reported with the Man error code.
-                connectionError = ConnectionErrors.FailedMissingCharacteristicsMan;
-                LogMessageToFile("SetupHandlersForCharateristicsChanges FailedMissingCharacteristicsMan", manikinQcprLogFileName);
-            }
-
-            gattCharacteristic = CharacteristicLookup(LCName.Guideline).reference;
-            if (gattCharacteristic != null)
-            {
-                gattCharacteristic.ValueChanged += updated_value_guideline;
-                GattCommunicationStatus GattCommunicationStatus = await gattCharacteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Indicate);
-            }
-            else
-            {
-                connectionError = ConnectionErrors.FailedMissingCharacteristicsGuideline;
-                LogMessageToFile("SetupHandlersForCharateristicsChanges FailedMissingCharacteristicsGuideline", manikinQcprLogFileName);
-            }
-
-            return connectionError;
-        }
 
     }
 }

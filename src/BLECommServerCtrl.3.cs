@@ -343,10 +343,10 @@ namespace BLECommServer
 
                 ReadSessionValue();
 
-                // Guidelines are only read when the handler fires from the idle state. A repeat of
-                // the 0x55 status while already connected skips the reads but still resends the
-                // connected message and the battery and revision reads.
-                if (connectionState == ConnectionStates.idle)
+                // Guidelines are only read when the handler fires before the first connection. A
+                // repeat of the 0x55 status while already connected skips the reads but still
+                // resends the connected message and the battery and revision reads.
+                if (connectionState == ConnectionStates.unconnected)
                 {
                     System.Threading.Thread.Sleep(10);
                     // This call is not awaited, so the guideline reads run in the background while

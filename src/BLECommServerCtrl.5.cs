@@ -10,29 +10,6 @@ namespace BLECommServer
 {
     internal partial class BLECommServerCtrl : PropertyChangedBase, IDisposable
     {
-        private QCPRGuideLineDescriptionStructure currentGuidelineDescription;
-        private QCPRGuideLineDescriptionStructure newGuidelineDescription;
-        private QCPRGuideLineCompression currentGuidelineCompression;
-        private QCPRGuideLineCompression newGuidelineCompression;
-        private QCPRGuideLineVentilation currentGuidelineVentilation;
-        private QCPRGuideLineVentilation newGuidelineVentilation;
-        public string manikinQcprLogFileName;
-        GuidelineComparer m_Comparer;
-        GuidelineServiceData m_GuidelineServiceData;
-        GuidelineServiceData.GuidelineCompressionDepth m_PrevGuidelineCompDepthData;
-        GuidelineServiceData.GuidelineCompressionRelease m_PrevGuidelineCompReleaseData;
-        GuidelineServiceData.GuidelineCompressionRate m_PrevGuidelineCompRateData;
-        GuidelineServiceData.GuidelineCompressionInactivity m_PrevGuidelineCompInactivityData;
-        GuidelineServiceData.GuidelineCompressionCount m_PrevGuidelineCompCountData;
-        GuidelineServiceData.GuidelineCompressionHandPos m_PrevGuidelineCompHandPosData;
-        GuidelineServiceData.GuidelineVentVolume m_PrevGuidelineVentVolData;
-        GuidelineServiceData.GuidelineVentRate m_PrevGuidelineVentRateData;
-        GuidelineServiceData.GuidelineVentCount m_PrevGuidelineVentCountData;
-        GuidelineServiceData.GuidelineVentInactivity m_PrevGuidelineVentInactivityData;
-        byte m_AvailableGuideline;
-
-        bool guidelinesWritten;
-
         /// <summary>
         /// Pushes only what changed since the last call. Each group (compression, ventilation,
         /// description) is first gated by comparing the new set against the current set. Inside a

@@ -376,16 +376,16 @@ namespace BLECommServer
 
             do
             {
-                // First throws if no characteristic has this id. That call is outside the try, so
-                // it ends the loop and reaches the caller instead of being retried.
-                var cs = GATTS.Charteristics.First(el => el.Attribute == charateristicId);
+                // The lookup throws if no characteristic has this id. That call is outside the
+                // try, so it ends the loop and reaches the caller instead of being retried.
+                var cs = characteristicLookup[charateristicId].reference;
 
                 // rr doubles as the failure flag. An empty string means the attempt succeeded and
                 // the loop exits.
                 rr = "";
                 try
                 {
-                    GattReadResult b = await cs.GattCharacteristicReadValueAsync();
+                    GattReadResult b = await cs.ReadValueAsync();
                     if (b.Status != GattCommunicationStatus.Success)
                     {
                         rr = "GetCharacteristic.Read failed with status=" + b.Status.ToString() + " - retrying";
@@ -416,42 +416,6 @@ namespace BLECommServer
             return bytes;
         }
 
-
-        /// <summary>
-        /// Writes with the same attempt counting as ReadWithRetries. It returns the status of the
-        /// last attempt.
-        /// </summary>
-        async Task<GattCommunicationStatus> WriteWithRetry(LCName charateristicId, DataWriter data, int numRetries)
-        {
-            string rr = "";
-            // This is the value returned if every attempt throws before any status arrives.
-            GattCommunicationStatus wrok = GattCommunicationStatus.Unreachable;
-
-            do
-            {
-                var cs = GATTS.Charteristics.First(el => el.Attribute == charateristicId);
-                rr = "";
-                try
-                {
-                    wrok = await cs.GattCharacteristicWriteValueAsync(data.DetachBuffer());
-                    if (wrok != GattCommunicationStatus.Success)
-                    {
-                        rr = "GetCharacteristic.WriteAsync failed with status=" + wrok.ToString() + " - retrying";
-                        Debug.WriteLine(rr);
-                    }
-                }
-                catch (Exception e)
-                {
-                    // Scenario is ReadValueAsync failues of which some are normal operation in BLE, try again...
-                    // Libraries seem rather noisy on marginal connections, not sure why, therefore iterate:
-                    rr = "GetCharacteristic.WriteAsync handler caught exception " + e.Message + " retrying";
-                    Debug.WriteLine(rr);
-                }
-            }
-            while (rr.Length != 0 && --numRetries > 0);
-
-            return wrok;
-        }
 
         /// <summary>
         /// Copies an IBuffer into a new array. It returns null for a null or empty buffer, or when

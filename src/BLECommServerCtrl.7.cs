@@ -92,12 +92,12 @@ namespace BLECommServer
                     {
                         // Change handlers must be in place before the handshake writes, so
                         // responses produced by those writes are not missed.
-                        this.connectionError = await SetupHandlersForCharateristicsChanges();
+                        this.connectionError = await SetupCharacteristicValueChangeHandlers();
                         if (this.connectionError == ConnectionErrors.NoError)
                         {
                             // The handshake runs only when every characteristic was found and all
                             // handlers were set up.
-                            this.connectionError = await WriteAuth();
+                            this.connectionError = await Connect();
                         }
 
                         if (connectionError == ConnectionErrors.NoError)
@@ -225,6 +225,23 @@ namespace BLECommServer
                 // DoConnect then reports it as a failed connect.
                 return ConnectionErrors.UnknownexceptionError;
             }
+        }
+
+        /// <summary>
+        /// The bytes as the buffer that a charateristic write takes
+        /// </summary>
+        private static Windows.Storage.Streams.IBuffer WriteToBuffer(byte[] data)
+        {
+            return CryptographicBuffer.CreateFromByteArray(data);
+        }
+
+        /// <summary>
+        /// Read a charateristic value as text, one character a byte
+        /// </summary>
+        private string ReadTextChar(LCName charateristicId)
+        {
+            byte[] value = readUntilQualifValid(charateristicId, Constants.numRWRetries, 1).Result;
+            return new string(value.Select(b => (char)b).ToArray());
         }
 
         /// <summary>

@@ -10,13 +10,6 @@ namespace BLECommServer
    using System.Threading.Tasks;
    using System.Timers;
 
-   using Compression;
-   using General;
-   using GuidelinesVentilation;
-   using QcprInterface;
-   using ScoringParameters;
-   using Ventilation;
-   using Logger;
    using System.Diagnostics.SymbolStore;
 
    using Windows.Devices.Bluetooth;
@@ -31,7 +24,7 @@ namespace BLECommServer
    using System.Collections.Generic;
 
    internal partial class BLECommServerCtrl : PropertyChangedBase, IDisposable {
-      public enum ConnectionErrors { NoError, MissingCharacteristic, SetupHandlerFailure, WriteAuthFailure };
+      public enum ConnectionErrors { NoError, MissingCharacteristic, SetupHandlerFailure, WriteAuthFailure, WriteAuthRespFailed, WriteAuthFailed, UnknownexceptionError };
       private enum LCName 
       {
          ZalrevelCompressionWave,
@@ -87,7 +80,10 @@ namespace BLECommServer
 
          StandardBatteryLevel,
          StandardDeviceFirmwareRev,
-         StandardDeviceSoftwareRev
+         StandardDeviceSoftwareRev,
+
+         BleQualificationAuth,
+         BleQualificationResp
       };
       public enum GuidelineCompDataType { COMP_DEPTH, COMP_RELEASE, COMP_RATE, COMP_INACTIVITY, COMP_COUNT, COMP_HANDPOS };
       public enum GuidelineVentDataType { VENT_VOLUME, VENT_RATE, VENT_COUNT, VENT_INACTIVITY };
@@ -96,7 +92,7 @@ namespace BLECommServer
       public enum ConnectionStates { unconnected, connected, disconnected };
       public enum ResultValue { Success, Error };
       public enum WarningSeverity { WarningNone, WarningException, WarningAssert, WaringTrace, WarningError };
-      public enum ReportKind { Trace, Warning, Error, Exception };
+      public enum ReportKind { Trace, Warning, Error, Exception, BleCommOk };
 
       #region OctoTest
       private async Task<ConnectionErrors> Connect()

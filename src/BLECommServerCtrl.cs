@@ -7,13 +7,9 @@ using Windows.Devices;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Enumeration;
-using Zalrevel.Device.ManTattooUtility;
-using LowLevelBLESensorIf;
 using System.Linq;
-using Windows.Devices.WiFi;
 using Windows.Foundation;
 using static System.Net.Mime.MediaTypeNames;
-using static LowLevelBLESensorIf.LowLevelBLESensorCtrl;
 
 namespace BLECommServer
 {
@@ -41,17 +37,17 @@ namespace BLECommServer
         QCPRGuideLineDescriptionStructure currentGuidelineDescription;
         QCPRGuideLineDescriptionStructure newGuidelineDescription;
         /// <summary>
-        /// Null until the first guideline compression data is read; the new* fields hold incoming
+        /// All zero until the first guideline compression data is read; the new* fields hold incoming
         /// values until they are compared with the current ones.
         /// </summary>
-        QCPRGuideLineCompression currentGuidelineCompression = null;
+        QCPRGuideLineCompression currentGuidelineCompression;
         QCPRGuideLineCompression newGuidelineCompression;
         QCPRGuideLineVentilation currentGuidelineVentilation;
         QCPRGuideLineVentilation newGuidelineVentilation;
         /// <summary>
-        /// Stays null until the manikin reports a session, so readers must handle null.
+        /// All zero until the manikin's scores are read.
         /// </summary>
-        QCPRSessionStructure latestQcprSessionStructure = null;
+        QCPRSessionStructure latestQcprSessionStructure;
         List<int> ManikinTypeIds = new List<int>();
         public ulong bleId;
         public string manikinQcprLogFileName;

@@ -6,16 +6,9 @@ namespace BLECommServer
    using System.Windows.Controls;
    using System.Windows.Media;
 
-   using Ventilation;
    using System.Windows.Forms;
    using System.Drawing;
    using System.Security.Cryptography;
-   using Compression;
-   using General;
-   using GuidelinesVentilation;
-   using Logger;
-   using QcprInterface;
-   using ScoringParameters;
    /// <summary>
    /// Interaction logic for MainWindow.xaml
    /// </summary>
