@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using BLECommServer;
 using Stubs;
@@ -63,10 +64,20 @@ namespace BleCommServer.Tests
             Vm.Server.MessageReceived(null, message);
         }
 
+        /// <summary>The replies so far. Parameter names such as "0" are no XML names, so the
+        /// records are read as text.</summary>
         internal List<PipeMessage> Replies()
         {
+            string text;
             lock (clients)
-                return PipeMessage.Parse(Encoding.Unicode.GetString(File.ReadAllBytes(replies)));
+                text = Encoding.Unicode.GetString(File.ReadAllBytes(replies));
+            return Regex.Matches(text, "<Msg Id=\"([^\"]*)\" Rev=\"([^\"]*)\">(.*?)</Msg>").Select(msg =>
+            {
+                var message = new PipeMessage(msg.Groups[1].Value, msg.Groups[2].Value);
+                foreach (Match p in Regex.Matches(msg.Groups[3].Value, "<([^>]+)>(.*?)</\\1>"))
+                    message.AddParameter(p.Groups[1].Value, p.Groups[2].Value);
+                return message;
+            }).ToList();
         }
 
         internal List<PipeMessage> Replies(string id) => Replies().Where(m => m.Id == id).ToList();
@@ -107,10 +118,10 @@ namespace BleCommServer.Tests
         /// <summary>The manikin indicates a session state, which becomes the server's.</summary>
         protected void State(byte value) => Indications(1, () => Manikin.Notify(SessionControl, value));
 
-        protected void Connect()
+        protected void Connect(string reply = "SoftwareRev")
         {
             Send($"<Msg Id=\"Connect\" Rev=\"1\"><HardwareId>{Address}</HardwareId></Msg>");
-            WaitFor("SoftwareRev");
+            WaitFor(reply);
         }
     }
 }
