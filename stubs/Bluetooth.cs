@@ -147,9 +147,9 @@ namespace Windows.Devices.Enumeration
 
 namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 {
-    public enum GattCommunicationStatus { Success, Unreachable, ProtocolError, AccessDenied }
+    public enum GattCommunicationStatus { Success, Unreachable }
 
-    public enum GattWriteOption { WriteWithResponse, WriteWithoutResponse }
+    public enum GattWriteOption { WriteWithResponse }
 
     public enum GattClientCharacteristicConfigurationDescriptorValue { None, Notify, Indicate }
 

@@ -28,8 +28,8 @@ namespace Stubs
 
         internal static SimulatedManikin[] InRange { get { lock (radio) return radio.ToArray(); } }
 
-        public ulong Address { get; }
-        public string Name { get; }
+        internal ulong Address { get; }
+        internal string Name { get; }
         private readonly ushort companyId;
         private readonly byte type;
         private readonly short signalStrength;
@@ -71,7 +71,7 @@ namespace Stubs
         private static byte[] FromHex(string hex) =>
             Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(2 * i, 2), 16)).ToArray();
 
-        public bool IsInRange { get { lock (radio) return radio.Contains(this); } }
+        internal bool IsInRange { get { lock (radio) return radio.Contains(this); } }
 
         /// <summary>The stored bytes of a characteristic, by its UUID.</summary>
         public byte[] this[string characteristicUuid]
