@@ -455,7 +455,7 @@ namespace BLECommServer
                                             // below sees only the completion of this write.
                                             guidelinesWritten = false;
 
-                                            WriteChangedGuidelines();
+                                            Task<bool> guidelinesWriting = WriteChangedGuidelines();
 
                                             if (!guidelinesWritten)
                                             {
@@ -473,7 +473,9 @@ namespace BLECommServer
                                                 else
                                                     LogMessageToFile("Failed to write guidelines", manikinQcprLogFileName);
                                             }
-                                            if (guidelinesWritten)
+                                            // The response is built from the guidelines that the
+                                            // write leaves, so it also waits for the write to end.
+                                            if (guidelinesWritten && guidelinesWriting.Wait(2000))
                                                 SendGuidelineRsp();
 
                                         }
@@ -564,11 +566,12 @@ namespace BLECommServer
         }
 
         /// <summary>
-        /// Each call creates a new watcher. A watcher from an earlier call is not stopped, and the
-        /// field then points only to the newest.
+        /// Each call creates a new watcher. A watcher from an earlier call is stopped first, so
+        /// only the newest, which the field points to, is running.
         /// </summary>
         public void LookForBeacons()
         {
+            bluetoothLEAdvertisementWatcher?.Stop();
             // Create Bluetooth Listener
             bluetoothLEAdvertisementWatcher = new BluetoothLEAdvertisementWatcher();
 

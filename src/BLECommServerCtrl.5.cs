@@ -203,10 +203,10 @@ namespace BLECommServer
                     writeError = true;
                 }
 
-                // Assigned whether or not the writes succeeded. The group gate above therefore
-                // reopens only when newGuidelineCompression differs again. A sub-write that failed
-                // is retried only then, because its m_Prev snapshot was left untouched.
-                currentGuidelineCompression = newGuidelineCompression;
+                // Assigned only when no write failed, so the group gate above reopens on the next
+                // call and a failed sub-write, whose m_Prev snapshot was left untouched, is retried.
+                if (!writeError)
+                    currentGuidelineCompression = newGuidelineCompression;
             }
             if (!m_Comparer.GuidelineVentilationCompare(newGuidelineVentilation, currentGuidelineVentilation))
             {
@@ -313,7 +313,7 @@ namespace BLECommServer
                 catch (Exception ex)
                 {
                     // As in the compression block, the remaining ventilation sub-writes are
-                    // skipped and currentGuidelineVentilation is still updated below.
+                    // skipped and currentGuidelineVentilation is not updated below.
                     writeStatus = false;
 
                     string message = String.Format("Exception Occured while writing Guideline Ventilation Values, Exception details {0} ", ex.Message.ToString());
@@ -322,9 +322,10 @@ namespace BLECommServer
                     writeError = true;
                 }
 
-                // Assigned regardless of outcome, so this group is reconsidered only when
-                // newGuidelineVentilation changes again.
-                currentGuidelineVentilation = newGuidelineVentilation;
+                // Assigned only when no write failed, so a failed sub-write is retried on the
+                // next call.
+                if (!writeError)
+                    currentGuidelineVentilation = newGuidelineVentilation;
             }
             if (!m_Comparer.GuidelineDescriptionCompare(newGuidelineDescription, currentGuidelineDescription))
             {
@@ -384,8 +385,10 @@ namespace BLECommServer
                     writeError = true;
                 }
 
-                // Assigned even when nothing was sent because the description is not user-defined.
-                currentGuidelineDescription = newGuidelineDescription;
+                // Assigned even when nothing was sent because the description is not user-defined,
+                // but not after a failed write, so that it is written again on the next call.
+                if (!writeError)
+                    currentGuidelineDescription = newGuidelineDescription;
             }
 
             // Activation is sent only if at least one characteristic or the description was

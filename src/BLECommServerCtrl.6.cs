@@ -206,7 +206,7 @@ namespace BLECommServer
                 else MakeReport(ReportKind.Warning, WarningSeverity.WarningError, "%msg=Failed to read scores (ZalrevelQCPRVentilationVolumeStatistics)");
 
                 // ---------------
-                data = await ReadWithRetries(LCName.ZalrevelQCPRVentilationRateStatistics, 6, 3);
+                data = await ReadWithRetries(LCName.ZalrevelQCPRVentilationRateStatistics, 8, 3);
                 if (data != null && data.Length >= 8)
                 {
                     // This payload starts with a 1-byte mean and a 4-byte float at bytes 1 to 4.

@@ -140,10 +140,13 @@ namespace BLECommServer
             }
             catch (Exception wnerr)
             {
-                // Exceptions are logged and reported but no BleRspConnectFailed is sent from here,
-                // so the controlling program gets no pipe reply on this path.
+                // Exceptions are logged and reported, and the controlling program gets the
+                // UnknownexceptionError code as the reason of a failed connect.
                 this.LogMessageToFile("DoConnect: exception" + wnerr.Message + "--->" + wnerr.StackTrace, this.manikinQcprLogFileName);
                 this.MakeReport(ReportKind.Exception, WarningSeverity.WarningNone, "Ble DoConnect: exception" + wnerr.Message + "--->" + wnerr.StackTrace);
+                PipeMessage sendToPipe = new PipeMessage(BLECommServerCtrl.BleRspConnectFailed, "1");
+                sendToPipe.AddParameter("Reason", ((int)ConnectionErrors.UnknownexceptionError).ToString());
+                bleCommControlPipe.Send(sendToPipe.Serialize());
             }
         }
         #endregion
@@ -181,7 +184,7 @@ namespace BLECommServer
                     // The handshake does not depend on these values. They are read for the log
                     // only, and the result of the handshake relies on the two write statuses
                     // alone.
-                    ushort auth2 = getCharacteristic(LCName.BleQualificationAuth).UserDescription[0];
+                    ushort auth2 = getCharacteristic(LCName.BleQualificationAuth).UserDescription.FirstOrDefault();
                     this.LogMessageToFile("Qualification service authentication data (ushort) " + auth, this.manikinQcprLogFileName);
 
                     // Get the authentication (confirmation from 
@@ -192,7 +195,7 @@ namespace BLECommServer
                     {
                         auth = ReadTextChar(LCName.BleQualificationResp);
                         this.LogMessageToFile("Qualification service authentication code (string) " + auth, this.manikinQcprLogFileName);
-                        auth2 = getCharacteristic(LCName.BleQualificationResp).UserDescription[0];
+                        auth2 = getCharacteristic(LCName.BleQualificationResp).UserDescription.FirstOrDefault();
                         this.LogMessageToFile("Qualification service authentication code (ushort) " + auth, this.manikinQcprLogFileName);
 
                         this.LogMessageToFile("Connect: succesfull", this.manikinQcprLogFileName);

@@ -68,6 +68,7 @@ namespace BLECommServer
       }
 
       private void OnExitClick(object sender, EventArgs e) {
+         Close();
          System.Environment.Exit(0);
       }
 

@@ -21,6 +21,7 @@ namespace BLECommServer
       public const UInt32 OPEN_EXISTING = 3;
       public const UInt32 FILE_FLAG_OVERLAPPED = (0x40000000);
       public const int BUFFER_SIZE = 131072;
+      public const int ERROR_PIPE_CONNECTED = 535;
 
       [DllImport("kernel32.dll", SetLastError=true)]
       public static extern SafeFileHandle CreateNamedPipe(
@@ -104,7 +105,8 @@ namespace BLECommServer
 
             int success = ConnectNamedPipe(clientHandle, IntPtr.Zero);
 
-            if (success == 0)
+            // a client that connected before the call is reported as ERROR_PIPE_CONNECTED
+            if (success == 0 && Marshal.GetLastWin32Error() != ERROR_PIPE_CONNECTED)
             {
                return;
             }
@@ -169,6 +171,10 @@ namespace BLECommServer
       private void Read(FileStream stream)
       {
          byte[] buffer = new byte[NamedPipeServer.BUFFER_SIZE];
+         // a message may come in several reads, and a read may end inside a character
+         Decoder decoder = Encoding.Unicode.GetDecoder();
+         char[] chars = new char[NamedPipeServer.BUFFER_SIZE];
+         string pending = "";
 
          while (true)
          {
@@ -194,9 +200,15 @@ namespace BLECommServer
                buffer[bytesToRead + 1] = (byte)0;
             }
 
-            // raise the event
+            // raise the event for the whole messages; the rest waits for the next read
+            pending += new string(chars, 0, decoder.GetChars(buffer, 0, bytesToRead, chars, 0));
+            int end = pending.LastIndexOf("</Msg>", StringComparison.Ordinal);
+            if (end < 0)
+               continue;
+            end += "</Msg>".Length;
             if (MessageReceived != null)
-               MessageReceived(null, Encoding.Unicode.GetString(buffer, 0, bytesToRead));
+               MessageReceived(null, pending.Substring(0, end));
+            pending = pending.Substring(end);
          }
 
          // all done closing up
@@ -216,6 +228,9 @@ namespace BLECommServer
          {
             foreach (Client client in clients)
             {
+               // a client whose read thread has not yet opened its stream
+               if (client.stream == null)
+                  continue;
                client.stream.Write(data, 0, data.Length);
                client.stream.Flush();
             }

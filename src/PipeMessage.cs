@@ -97,12 +97,12 @@ namespace BLECommServer
             }
             catch (Exception exc)
             {
-                // A failed parse is only logged. Parameters stay cleared, and the id and revision
-                // keep whatever they held before.
+                // A failed parse is logged and returns false. Parameters stay cleared, and the id
+                // and revision keep whatever they held before.
                 Console.WriteLine(exc);
+                return false;
             }
 
-            // This is true whether or not parsing succeeded.
             return true;
         }
 

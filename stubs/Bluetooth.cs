@@ -78,7 +78,8 @@ namespace Windows.Devices.Bluetooth.Advertisement
         public short RawSignalStrengthInDBm { get; }
     }
 
-    /// <summary>Each Start hears one advert from every manikin in range, on another thread.</summary>
+    /// <summary>Each Start hears one advert from every manikin in range, on another thread, and
+    /// then one from each manikin that comes into range, until Stop.</summary>
     public sealed class BluetoothLEAdvertisementWatcher
     {
         private volatile bool started;
@@ -88,17 +89,25 @@ namespace Windows.Devices.Bluetooth.Advertisement
         public void Start()
         {
             started = true;
+            SimulatedManikin.CameInRange += Hear;
             Task.Run(() =>
             {
                 foreach (var manikin in SimulatedManikin.InRange)
-                {
-                    if (started)
-                        Received?.Invoke(this, manikin.Advert());
-                }
+                    Hear(manikin);
             });
         }
 
-        public void Stop() => started = false;
+        private void Hear(SimulatedManikin manikin)
+        {
+            if (started)
+                Received?.Invoke(this, manikin.Advert());
+        }
+
+        public void Stop()
+        {
+            started = false;
+            SimulatedManikin.CameInRange -= Hear;
+        }
     }
 }
 
@@ -147,7 +156,7 @@ namespace Windows.Devices.Enumeration
 
 namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 {
-    public enum GattCommunicationStatus { Success, Unreachable }
+    public enum GattCommunicationStatus { Success, Unreachable, ProtocolError }
 
     public enum GattWriteOption { WriteWithResponse }
 

@@ -28,6 +28,9 @@ namespace Stubs
 
         internal static SimulatedManikin[] InRange { get { lock (radio) return radio.ToArray(); } }
 
+        /// <summary>Raised as a manikin comes into range, for the advertisement watchers.</summary>
+        internal static event Action<SimulatedManikin> CameInRange;
+
         internal ulong Address { get; }
         internal string Name { get; }
         private readonly ushort companyId;
@@ -41,6 +44,9 @@ namespace Stubs
         private readonly List<BluetoothLEDevice> devices = new List<BluetoothLEDevice>();
         /// <summary>The GATT objects of the present connection; each connection gets its own.</summary>
         private List<GattDeviceService> services;
+
+        /// <summary>The UUIDs of the characteristics whose writes the firmware rejects.</summary>
+        public ISet<string> RefusedWrites { get; } = new HashSet<string>();
 
         /// <summary>Completed writes and the notifications that they cause are handed on by one
         /// thread, in order, as the Windows Runtime does.</summary>
@@ -95,6 +101,7 @@ namespace Stubs
                     radio.Add(this);
                 services = null;
             }
+            CameInRange?.Invoke(this);
             ConnectionStatusChanged();
         }
 
@@ -154,6 +161,9 @@ namespace Stubs
             }
         }
 
+        /// <summary>A write with response takes a few connection intervals over the air.</summary>
+        private const int WriteTime = 30;
+
         /// <summary>The write completes on the radio thread; the firmware's answers follow it.</summary>
         internal Task<GattCommunicationStatus> Write(Guid characteristic, byte[] value)
         {
@@ -165,6 +175,12 @@ namespace Stubs
                     written.SetResult(GattCommunicationStatus.Unreachable);
                     return;
                 }
+                if (RefusedWrites.Contains(characteristic.ToString()))
+                {
+                    written.SetResult(GattCommunicationStatus.ProtocolError);
+                    return;
+                }
+                Thread.Sleep(WriteTime);
                 this[characteristic.ToString()] = value;
                 written.SetResult(GattCommunicationStatus.Success);
 

@@ -29,6 +29,21 @@ namespace BleCommServer.Tests
         }
 
         [Fact]
+        public void ASecondScanStartStopsTheFirstWatcher()
+        {
+            const string start = "<Msg Id=\"Scan\" Rev=\"1\"><ManufacturerId>89</ManufacturerId><ManikinId>7</ManikinId></Msg>";
+            Send(start);
+            WaitFor("ManikinFound");
+            Send(start);
+            WaitFor("ManikinFound", 2);
+            Send("<Msg Id=\"Scan\" Rev=\"0\"></Msg>");
+
+            Manikin.GoOutOfRange();
+            Manikin.ComeBackInRange();
+            Assert.Equal(2, Replies("ManikinFound").Count);
+        }
+
+        [Fact]
         public void ScanStopBeforeAnyStartGetsNoReply()
         {
             Send("<Msg Id=\"Scan\" Rev=\"0\"></Msg>");

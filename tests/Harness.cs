@@ -41,7 +41,7 @@ namespace BleCommServer.Tests
             Manikin = NewManikin(Address, "Manikin", 0x0059, 7, Table);
         }
 
-        private static T Field<T>(object o, string name) =>
+        protected static T Field<T>(object o, string name) =>
             (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 
         protected SimulatedManikin NewManikin(ulong address, string name, ushort companyId, byte type, string table)

@@ -27,6 +27,21 @@ namespace BleCommServer.Tests
         }
 
         [Fact]
+        public void AGuidelineThatFailedToWriteIsWrittenOnTheNextModify()
+        {
+            const string modify = "<Msg Id=\"Guideline\" Rev=\"1\"><Cmd>Modify</Cmd>" +
+                "<m_lower_comp_depth>45</m_lower_comp_depth><m_guidelineID>Mine</m_guidelineID></Msg>";
+            Manikin.RefusedWrites.Add(DepthGuideline);
+            Send(modify);
+            WaitUntil(() => Manikin["00000254" + Zalrevel].SequenceEqual(new byte[] { 3 }));
+            Assert.Equal(new byte[] { 50, 60, 0, 0 }, Manikin[DepthGuideline]);
+
+            Manikin.RefusedWrites.Clear();
+            Send(modify);
+            Assert.Equal(new byte[] { 45, 60, 0, 0 }, Manikin[DepthGuideline]);
+        }
+
+        [Fact]
         public void GuidelineModifyWithoutValuesWritesNothing()
         {
             Send("<Msg Id=\"Guideline\" Rev=\"1\"><Cmd>Modify</Cmd></Msg>");

@@ -1,7 +1,11 @@
 using System;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
+using System.Reflection;
+using System.Text;
 using System.Threading;
+using Microsoft.Win32.SafeHandles;
 using BLECommServer;
 using Xunit;
 
@@ -14,6 +18,24 @@ namespace BleCommServer.Tests
         {
             Send("<Msg Id=\"Sync\" Rev=\"1\"></Msg>");
             Assert.Equal("<Msg Id=\"Ack\" Rev=\"0\"></Msg>", string.Join("", Replies().ConvertAll(m => m.Serialize())));
+        }
+
+        [Fact]
+        public void AMessageThatComesInPiecesIsHandledWhole()
+        {
+            var pipe = Field<NamedPipeServer>(Vm.Server, "bleCommControlPipe");
+            var read = typeof(NamedPipeServer).GetMethod("Read", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(FileStream) }, null);
+            using (var client = new AnonymousPipeServerStream(PipeDirection.Out))
+            {
+                var stream = new FileStream(new SafeFileHandle(client.ClientSafePipeHandle.DangerousGetHandle(), false), FileAccess.Read, NamedPipeServer.BUFFER_SIZE, false);
+                new Thread(() => read.Invoke(pipe, new object[] { stream })) { IsBackground = true }.Start();
+
+                byte[] sync = Encoding.Unicode.GetBytes("<Msg Id=\"Sync\" Rev=\"1\"></Msg>");
+                client.Write(sync, 0, 9);      // ends inside a character
+                Thread.Sleep(100);
+                client.Write(sync, 9, sync.Length - 9);
+                WaitFor("Ack");
+            }
         }
 
         [Fact]
